@@ -23,7 +23,7 @@ public class ECDSAPKCS1SHA512SignatureDescription : System.Security.Cryptography
     {
         KeyAlgorithm = "System.Security.Cryptography.ECDsa, System.Core, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089";
         DigestAlgorithm = typeof(SHA512Managed).FullName;
-        FormatterAlgorithm = typeof(ECDSAGenericSignatureDeFormatter).FullName;
+        FormatterAlgorithm = typeof(ECDSAGenericSignatureFormatter).FullName;
         DeformatterAlgorithm = typeof(ECDSAGenericSignatureDeFormatter).FullName;
     }
 
@@ -95,6 +95,10 @@ public class ECDSAPKCS1SHA512SignatureDescription : System.Security.Cryptography
         if (CurrentOs.IsMac)
         {
             throw new NotImplementedException();
+        }
+        if (asymmetricSignature == null)
+        {
+            throw new PlatformNotSupportedException();
         }
 
         asymmetricSignature.SetKey(key);
