@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 
 namespace SignatureDescription;
 

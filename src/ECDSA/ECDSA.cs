@@ -1,9 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
 #pragma warning disable CA1416
 namespace SignatureDescription.ECDSA;
 
