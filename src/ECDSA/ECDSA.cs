@@ -13,7 +13,7 @@ public class ECDSAPKCS1SHA512SignatureDescription : System.Security.Cryptography
     {
         // Maps the xmldsig-more URI to this class so CryptoConfig-based lookups can find it.
         CryptoConfig.AddAlgorithm(typeof(ECDSAPKCS1SHA512SignatureDescription),
-            new string[1] { "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha512" });
+            new[] { "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha512" });
     }
 
     public ECDSAPKCS1SHA512SignatureDescription()
