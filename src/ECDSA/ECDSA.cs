@@ -34,11 +34,11 @@ public class ECDSAPKCS1SHA512SignatureDescription : System.Security.Cryptography
 
         // Only ECDsaCng keys are accepted, because the hash name is read from the key's
         // HashAlgorithm.
-        ECDsaCng eCDsaCng = key as ECDsaCng;
+        ECDsaCng cngKey = key as ECDsaCng;
         string hashAlgorithm = string.Empty;
-        if (eCDsaCng != null)
+        if (cngKey != null)
         {
-            hashAlgorithm = eCDsaCng.HashAlgorithm.Algorithm;
+            hashAlgorithm = cngKey.HashAlgorithm.Algorithm;
         }
         else
         {
@@ -62,17 +62,17 @@ public class ECDSAPKCS1SHA512SignatureDescription : System.Security.Cryptography
     }
     public override AsymmetricSignatureFormatter CreateFormatter(AsymmetricAlgorithm key)
     {
-        AsymmetricSignatureFormatter asymmetricSignature = null;
+        AsymmetricSignatureFormatter formatter = null;
         string hashAlgorithm = string.Empty;
         if (CurrentOs.IsWindows)
         {
             // As with the deformatter, the hash name comes from the CNG key, not from
             // DigestAlgorithm.
-            ECDsaCng eCDsaCng = key as ECDsaCng;
-            if (eCDsaCng != null)
+            ECDsaCng cngKey = key as ECDsaCng;
+            if (cngKey != null)
             {
-                asymmetricSignature = new ECDSAGenericSignatureFormatter(key);
-                hashAlgorithm = eCDsaCng.HashAlgorithm.Algorithm;
+                formatter = new ECDSAGenericSignatureFormatter(key);
+                hashAlgorithm = cngKey.HashAlgorithm.Algorithm;
             }
             else
             {
@@ -93,14 +93,14 @@ public class ECDSAPKCS1SHA512SignatureDescription : System.Security.Cryptography
         {
             throw new NotImplementedException();
         }
-        if (asymmetricSignature == null)
+        if (formatter == null)
         {
             throw new PlatformNotSupportedException();
         }
 
-        asymmetricSignature.SetKey(key);
-        asymmetricSignature.SetHashAlgorithm(hashAlgorithm);
-        return asymmetricSignature;
+        formatter.SetKey(key);
+        formatter.SetHashAlgorithm(hashAlgorithm);
+        return formatter;
     }
 
 }
